@@ -1,5 +1,4 @@
 using System;
-using valvivex.lib.backup;
 using SevenZip;
 using System.IO;
 using System.Diagnostics;
@@ -8,7 +7,6 @@ using System.Xml;
 using System.Xml.XPath;
 using System.ServiceProcess;
 using System.Threading;
-using valvivex.lib;
 
 namespace altetro
 {

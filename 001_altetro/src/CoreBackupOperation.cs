@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using cgmserverlib;
-using valvivex.lib.backup;
 using System.Xml;
 using System.Threading;
 

@@ -1,6 +1,4 @@
 using System.Threading;
-using valvivex.tools;
-using altetro.ext;
 using System.Xml;
 
 

@@ -1,4 +1,3 @@
-using valvivex.tools;
 using System.ServiceProcess;
 
 namespace altetro

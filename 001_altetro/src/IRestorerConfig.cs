@@ -1,4 +1,3 @@
-using valvivex.lib.backup;
 
 namespace altetro
 {

@@ -1,9 +1,6 @@
 using System.Linq;
-using valvivex.servermanager;
 using System.Xml;
-using valvivex.lib;
 using System.Threading;
-using valvivex.lib.backup;
 
 namespace altetro
 {

@@ -1,5 +1,3 @@
-using valvivex.lib;
-using valvivex.lib.backup;
 using cgmserverlib;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using System;
-using valvivex.lib.backup;
 using valvivex.servermanager.g2server;
 
 using System.Xml;

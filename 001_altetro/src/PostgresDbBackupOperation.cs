@@ -4,7 +4,6 @@ using System.IO;
 using PostgresSchemaUpgrade.Services;
 using System.Diagnostics;
 using System.Xml;
-using valvivex.lib.backup;
 using System.Threading;
 using System.Text.RegularExpressions;
 
@@ -71,9 +70,8 @@ namespace altetro
             ProcessStartInfo startInfo = process.StartInfo;
             // Uncompressed directory output leaves the compression to the later 7z step. Double
             // quotes in the database name are escaped so the name stays one argument.
-            startInfo.Arguments = String.Format("--format=directory --host=127.0.0.1 --port={0} --verbose --username=valvivex --password=PASSWORD_PLACEHOLDER --no-password --compress=0 --encoding=utf8 --file=\"{1}\" \"{2}\"", pgPort, backupDir, dbName.Replace("\"", "\\\""));
+            startInfo.Arguments = String.Format("--format=directory --host=127.0.0.1 --port={0} --verbose --username=valvivex --no-password --compress=0 --encoding=utf8 --file=\"{1}\" \"{2}\"", pgPort, backupDir, dbName.Replace("\"", "\\\""));
             startInfo.CreateNoWindow = true;
-            startInfo.LoadUserProfile = false;
             startInfo.UseShellExecute = false;
             startInfo.FileName = directoryHelper.GetPostgresBinPath("pg_dump.exe");
             startInfo.WorkingDirectory = directoryHelper.GetTempDir();

@@ -1,4 +1,3 @@
-using valvivex.lib.backup;
 using cgmserverlib;
 using System;
 using System.Diagnostics;

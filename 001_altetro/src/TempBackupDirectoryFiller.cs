@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using valvivex.lib.backup;
 using System.IO;
 using System.Diagnostics;
 using cgmserverlib;
 using System.Xml;
-using valvivex.lib;
 using System.Threading;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;

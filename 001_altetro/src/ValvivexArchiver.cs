@@ -1,4 +1,3 @@
-using valvivex.lib.backup;
 using valvivex.servermanager.nt;
 using System;
 using System.Collections.Generic;

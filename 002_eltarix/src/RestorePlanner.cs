@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Xml;
 using altetro;
-using cgm.lib;
 
 namespace eltarix
 {

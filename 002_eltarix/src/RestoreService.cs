@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Xml;
-using cgm.lib;
 using cgm.servercore;
 using altetro;
 using cgmserverlib;
