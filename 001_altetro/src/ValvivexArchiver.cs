@@ -434,7 +434,7 @@ namespace altetro
         /// 7z64.dll when pointers are 8 bytes and 7z.dll otherwise. CodeBase is a URI, so LocalPath
         /// turns it into a file path.
         /// </summary>
-        static void Init7Zip()
+        public static void Init7Zip()
         {
             //http://stackoverflow.com/questions/10103021/cannot-missinfo-archive-using-sevenzipcompressor-from-windows-service
 

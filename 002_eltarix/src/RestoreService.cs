@@ -20,8 +20,8 @@ namespace eltarix
 	/// </summary>
 	public class RestoreService
 	{
-		private readonly CgmServerConfig serverConfig = new CgmServerConfig();
-		private readonly CgmServerConfig2 serverConfig2 = new CgmServerConfig2();
+		private readonly ValvivexServerConfig serverConfig = new ValvivexServerConfig();
+		private readonly ValvivexServerConfig serverConfig2 = new ValvivexServerConfig();
         private readonly TraceSource trace;
         private RestoreSession session;
         private IDatabaseCollection target;
@@ -206,7 +206,7 @@ namespace eltarix
 
             // Logging is attached before any other work, so the pgpass setup, 7-Zip initialization
             // and manifest loading are traced too.
-            RestoreLog.Attach( this.trace, this.serverConfig.ResolveCgmServerRootDir() );
+            RestoreLog.Attach( this.trace, this.serverConfig.ResolveValvivexServerRootDir() );
 
             PgPassHelper.EnsurePgPassConf( this.trace, this.serverConfig.ResolvePostgressPort(), "cgm" );
             ArchiveExtractor.Init7Zip();
@@ -371,7 +371,7 @@ namespace eltarix
         /// <summary>
         /// Initializes a new instance of the <see cref="TargetDatabaseCollection" /> class.
         /// </summary>
-        public TargetDatabaseCollection( ICgmServerConfig serverConfig )
+        public TargetDatabaseCollection( IValvivexServerConfig serverConfig )
         {
             IDatabaseClusterManager clusterManager = new AisSubscribers();
 

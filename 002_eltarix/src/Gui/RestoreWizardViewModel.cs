@@ -339,6 +339,12 @@ namespace eltarix.Gui
 
         private void attachLog()
         {
+            // Once per wizard: the restore's trace reaches the window's log as well.
+            if (logListener == null)
+            {
+                logListener = new GuiTraceListener(AppendLogLine);
+                trace.Listeners.Add(logListener);
+            }
         }
 
         private void back()
@@ -573,7 +579,7 @@ namespace eltarix.Gui
                 handler(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        protected bool SetProperty<T>(ref T field, T value, string propertyName)
+        protected bool SetProperty<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
             // Setting an equal value raises nothing and returns false; callers rely on that to
             // skip their extra notifications.
