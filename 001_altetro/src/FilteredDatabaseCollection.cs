@@ -25,7 +25,8 @@ namespace altetro
 
         public IDatabaseAisInfo GetManifestForDbName(string dbName)
         {
-            return DbNames.Contains(dbName) ? databases.GetManifestForDbName(dbName) : null;
+            IDatabaseAisInfo info = databases.GetManifestForDbName(dbName);
+            return info != null && info.Dbid == dbid ? info : null;
         }
     }
 }
