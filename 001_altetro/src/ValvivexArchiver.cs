@@ -28,6 +28,8 @@ namespace altetro
 
         object writerLock = new object();
 
+        TextWriterTraceListener captureListener;
+
         public ValvivexArchiver(OperationConfig config)
         {
             trace = new TraceSource("ValvivexArchiver");
@@ -35,9 +37,10 @@ namespace altetro
 
             SafeStringWriter sw = new SafeStringWriter();
 
-            // The listener is named TRACE_SOURCE_NAME so GetBackupStatus can find it and Dispose
-            // can remove it by that name; its writer is what the status text is read from.
+            // The listener is kept in captureListener, whose writer GetBackupStatus reads the status
+            // text from; it is named TRACE_SOURCE_NAME so Dispose can remove it by that name.
             TextWriterTraceListener tl = new BackupTraceListener(sw, TRACE_SOURCE_NAME, false, false);
+            captureListener = tl;
 
             trace.Listeners.Add(tl);
 
@@ -341,14 +344,11 @@ namespace altetro
             // listener without taking this lock.
             lock (writerLock)
             {
-                TextWriterTraceListener myListener = null;
+                // The result is read before the text, so a finished result comes with the whole text.
+                bool? result = backupResult;
+                TextWriterTraceListener myListener = captureListener;
 
                 progress = string.Empty;
-
-                foreach (TraceListener tl in this.trace.Listeners)
-                {
-                    if (tl.Name.Equals(TRACE_SOURCE_NAME) && tl is TextWriterTraceListener) myListener = (TextWriterTraceListener)tl;
-                }
 
                 if (myListener != null)
                 {
@@ -404,7 +404,7 @@ namespace altetro
                     }
                 }
 
-                return backupResult;
+                return result;
             }
         }
 
