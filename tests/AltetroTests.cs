@@ -96,9 +96,10 @@ namespace tests
             server.Sql("postgres", "DROP DATABASE " + ServerFixture.Ais2);
             server.Sql("postgres", "DELETE FROM ais_subscription");
 
-            var result = server.Altetro(archive, "/restore");
+            var result = server.Altetro(archive, "/restore", "/v");
 
             Assert.Equal(0, result.ExitCode);
+            Assert.True(result.Output.IndexOf("StartServices") > result.Output.IndexOf("Execute #4"), "services start again only after the databases are restored");
             Assert.Equal(10L, server.Sql(ServerFixture.Ais1, "SELECT count(*) FROM patient"));
             Assert.Equal(20L, server.Sql(ServerFixture.Ais2, "SELECT count(*) FROM patient"));
             Assert.Equal(2L, server.Sql("postgres", "SELECT count(*) FROM ais_subscription"));

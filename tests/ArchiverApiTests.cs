@@ -41,6 +41,11 @@ namespace tests
             Assert.True(result);
             Assert.EndsWith("*** HOTOVO ARCHIVACE USPESNA ***", status.TrimEnd());
             Assert.True(File.Exists(archive));
+            using (ValvivexArchiver archiver = new ValvivexArchiver(OperationConfig.ParseCommandLineArgs(new[] { archive, "/manifest" })))
+            {
+                Assert.True(waitFor(archiver, out status));
+            }
+            Assert.Contains("dbName=\"" + ServerFixture.Ais2 + "\"", status);
         }
 
         [Fact]

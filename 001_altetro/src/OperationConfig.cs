@@ -144,6 +144,9 @@ namespace altetro
                     case BasicFunctionType.Clone:
                         name = "KLONOVÁNÍ";
                         break;
+                    case BasicFunctionType.Manifest:
+                        name = "VÝPIS MANIFESTU";
+                        break;
                     default:
                         name = "???";
                         break;

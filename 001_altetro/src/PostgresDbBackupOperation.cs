@@ -38,17 +38,17 @@ namespace altetro
             string text = Path.Combine(oa.TemporaryBackupRootDir, dbName);
             if (text == null)
             {
-                throw new ArgumentNullException("Adresář pro zálohu nemá nastavenu hodnotu.", "backupDir");
+                throw new ArgumentNullException("backupDir", "Adresář pro zálohu nemá nastavenu hodnotu.");
             }
             string text2 = oa.ResolveValvivexServerRootDir();
             if (text2 == null)
             {
-                throw new ArgumentNullException("Nenalezen kořenový adresář CGMSERVERu.", "cgmserverRootDir");
+                throw new ArgumentNullException("cgmserverRootDir", "Nenalezen kořenový adresář CGMSERVERu.");
             }
             string text3 = oa.ResolvePostgressPort();
             if (text3 == null)
             {
-                throw new ArgumentNullException("Nepodařilo se přečíst tcp port serveru postgres.", "pgPort");
+                throw new ArgumentNullException("pgPort", "Nepodařilo se přečíst tcp port serveru postgres.");
             }
             directoryHelper = new DirectoryHelper(text2);
             this.dbName = dbName;
@@ -66,7 +66,10 @@ namespace altetro
             string ctx = BackupReporter.CurrentContext;
             int tables = 0;
 
-            Process process = new Process();
+            // Disposed in reverse order: the process first, so that no Exited callback comes after
+            // the event is disposed.
+            using ManualResetEvent exitedEvent = new ManualResetEvent(false);
+            using Process process = new Process();
             ProcessStartInfo startInfo = process.StartInfo;
             // Uncompressed directory output leaves the compression to the later 7z step. Double
             // quotes in the database name are escaped so the name stays one argument.
@@ -111,14 +114,13 @@ namespace altetro
             {
                 reporter.Detail("|OUT|" + e.Data, ctx);
             };
+            // EnableRaisingEvents must be set for Exited to fire; both are set before Start so that a
+            // quick exit is not missed. WaitAny then returns on either cancellation or process exit.
+            process.EnableRaisingEvents = true;
+            process.Exited += (sender, e) => exitedEvent.Set();
             process.Start();
             process.BeginErrorReadLine();
             process.BeginOutputReadLine();
-            ManualResetEvent exitedEvent = new ManualResetEvent(false);
-            // EnableRaisingEvents must be set for Exited to fire. WaitAny then returns on either
-            // cancellation or process exit.
-            process.EnableRaisingEvents = true;
-            process.Exited += (sender, e) => exitedEvent.Set();
             int exited = WaitHandle.WaitAny(new WaitHandle[] { cancellationToken.WaitHandle, exitedEvent });
             if (cancellationToken.IsCancellationRequested)
             {

@@ -100,7 +100,7 @@ namespace altetro
             if (config.Function == OperationConfig.BasicFunctionType.Manifest)
             {
                 ManifestDocument mDoc = new ManifestDocument(config.ArchivePath);
-                Trace.WriteLine(mDoc.Doc.OuterXml);
+                trace.TraceEvent(TraceEventType.Information, 0, mDoc.Doc.OuterXml);
                 return;
             }
 
@@ -160,8 +160,8 @@ namespace altetro
 
             trace.TraceEvent(TraceEventType.Verbose, 0, "Execute #1");
 
-            // For a restore, services are stopped around Init and restarted in its finally, then
-            // restarted again after Execute.
+            // For a restore, services are stopped before Init and restarted after Execute, or at
+            // once when Init fails.
             if (config.Function == OperationConfig.BasicFunctionType.Restore)
             {
                 serviceManipulator.StopServices();
@@ -185,14 +185,11 @@ namespace altetro
             catch (Exception e)
             {
                 trace.TraceEvent(TraceEventType.Verbose, 0, e.ToString());
-                throw;
-            }
-            finally
-            {
                 if (config.Function == OperationConfig.BasicFunctionType.Restore)
                 {
                     serviceManipulator.StartServices();
                 }
+                throw;
             }
 
             trace.TraceEvent(TraceEventType.Verbose, 0, "Execute #1.5");
