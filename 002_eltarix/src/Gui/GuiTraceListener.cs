@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using System.Windows.Threading;
 
 namespace eltarix.Gui
@@ -13,7 +14,7 @@ namespace eltarix.Gui
     {
         private readonly Action<string> append;
         private readonly Dispatcher dispatcher;
-        private string pending;
+        private readonly ThreadLocal<string> pending = new ThreadLocal<string>();
 
         public GuiTraceListener( Action<string> append )
         {
@@ -23,16 +24,17 @@ namespace eltarix.Gui
 
         public override void Write( string message )
         {
-            // Pieces from Write are held until WriteLine, so the GUI always receives whole lines.
-            this.pending += message;
+            // Pieces from Write are held, per thread, until that thread's WriteLine, so the GUI always
+            // receives whole lines.
+            this.pending.Value += message;
         }
 
         public override void WriteLine( string message )
         {
-            string line = this.pending + message;
-            this.pending = null;
+            string line = this.pending.Value + message;
+            this.pending.Value = null;
             // Posting the line asynchronously lets tracing from worker threads avoid waiting for
-            // the GUI; this field is not guarded against two threads writing at once.
+            // the GUI.
             this.dispatcher.BeginInvoke( this.append, line );
         }
     }

@@ -511,6 +511,8 @@ namespace eltarix.Gui
                         break;
                     case WizardStep.Scope:
                         request.SelectedDbid = RestoreWholeServer ? (Guid?)null : SelectedArchiveDatabase.Dbid;
+                        // Conflicts of an earlier scope do not belong to this one.
+                        conflicts.Clear();
                         buildPlan();
                         break;
                     case WizardStep.Conflicts:
