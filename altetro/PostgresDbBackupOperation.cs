@@ -35,25 +35,23 @@ namespace altetro
             this.reporter = reporter;
             // Path.Combine does not return null, so this check never throws. A null argument
             // throws inside Combine instead.
-            string text = Path.Combine(oa.TemporaryBackupRootDir, dbName);
-            if (text == null)
+            backupDir = Path.Combine(oa.TemporaryBackupRootDir, dbName);
+            if (backupDir == null)
             {
                 throw new ArgumentNullException("backupDir", "Adresář pro zálohu nemá nastavenu hodnotu.");
             }
-            string text2 = oa.ResolveValvivexServerRootDir();
-            if (text2 == null)
+            string cgmserverRootDir = oa.ResolveValvivexServerRootDir();
+            if (cgmserverRootDir == null)
             {
                 throw new ArgumentNullException("cgmserverRootDir", "Nenalezen kořenový adresář CGMSERVERu.");
             }
-            string text3 = oa.ResolvePostgressPort();
-            if (text3 == null)
+            pgPort = oa.ResolvePostgressPort();
+            if (pgPort == null)
             {
                 throw new ArgumentNullException("pgPort", "Nepodařilo se přečíst tcp port serveru postgres.");
             }
-            directoryHelper = new DirectoryHelper(text2);
+            directoryHelper = new DirectoryHelper(cgmserverRootDir);
             this.dbName = dbName;
-            backupDir = text;
-            pgPort = text3;
         }
 
         public string Description { get; set; }
@@ -121,7 +119,7 @@ namespace altetro
             process.Start();
             process.BeginErrorReadLine();
             process.BeginOutputReadLine();
-            int exited = WaitHandle.WaitAny(new WaitHandle[] { cancellationToken.WaitHandle, exitedEvent });
+            WaitHandle.WaitAny(new WaitHandle[] { cancellationToken.WaitHandle, exitedEvent });
             if (cancellationToken.IsCancellationRequested)
             {
                 try
