@@ -32,17 +32,16 @@ namespace altetro
 
         public ValvivexArchiver(OperationConfig config)
         {
-            trace = new TraceSource("ValvivexArchiver");
+            trace = new TraceSource(TRACE_SOURCE_NAME);
             trace.Switch.Level = SourceLevels.All;
 
             SafeStringWriter sw = new SafeStringWriter();
 
             // The listener is kept in captureListener, whose writer GetBackupStatus reads the status
             // text from; it is named TRACE_SOURCE_NAME so Dispose can remove it by that name.
-            TextWriterTraceListener tl = new BackupTraceListener(sw, TRACE_SOURCE_NAME, false, false);
-            captureListener = tl;
+            captureListener = new BackupTraceListener(sw, TRACE_SOURCE_NAME, false, false);
 
-            trace.Listeners.Add(tl);
+            trace.Listeners.Add(captureListener);
 
             TaskFactory taskFactory = new TaskFactory(cts.Token);
             // Global Trace listeners are copied in after the capture listener, so output reaches
@@ -343,15 +342,14 @@ namespace altetro
             {
                 // The result is read before the text, so a finished result comes with the whole text.
                 bool? result = backupResult;
-                TextWriterTraceListener myListener = captureListener;
 
                 progress = string.Empty;
 
-                if (myListener != null)
+                if (captureListener != null)
                 {
-                    myListener.Flush();
+                    captureListener.Flush();
 
-                    StringWriter sw = myListener.Writer as StringWriter;
+                    StringWriter sw = captureListener.Writer as StringWriter;
 
                     if (sw != null)
                     {
