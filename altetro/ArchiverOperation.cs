@@ -170,7 +170,7 @@ namespace altetro
             // false setting aborts before any work starts.
             if (File.Exists(oa.ArchivePath))
             {
-                if (oa.OverwriteArchive.HasValue && (bool)oa.OverwriteArchive)
+                if (oa.OverwriteArchive.HasValue && oa.OverwriteArchive.Value)
                 {
                     reporter.Info(String.Format("Existující archiv bude přepsán: {0}", oa.ArchivePath), null);
                     File.Delete(oa.ArchivePath);
