@@ -200,7 +200,7 @@ namespace altetro
                         string shortName;
                         shortNames.TryGetValue(op, out shortName);
 
-                        var maywatch = Stopwatch.StartNew();
+                        var operationWatch = Stopwatch.StartNew();
                         // The context tags log lines written on this worker thread with the
                         // operation's short name. The finally block clears it before the thread is
                         // reused.
@@ -210,7 +210,7 @@ namespace altetro
                             reporter.Info("Start: " + (title ?? shortName), null);
                             op.Execute(cts.Token);
                             reporter.Info(String.Format("Dokončeno za {0} (zbývá úloh: {1})",
-                                BackupReporter.FormatDuration(maywatch.Elapsed), Interlocked.Decrement(ref remaining)), null);
+                                BackupReporter.FormatDuration(operationWatch.Elapsed), Interlocked.Decrement(ref remaining)), null);
                         }
                         catch (Exception ex)
                         {
