@@ -35,7 +35,7 @@ namespace altetro
 
         IValvivexServerConfig serverConfig;
 
-        public OperationConfig(string arhivePath,
+        public OperationConfig(string archivePath,
                                 IValvivexServerConfig serverConfig,
                                 BackupType backupType,
                                 Guid? dbid,
@@ -53,7 +53,7 @@ namespace altetro
             // long constructor performs it.
             if (serverConfig == null) throw new ArgumentException("Není předán ServerConfig", "ServerConfig");
 
-            this.archivePath = arhivePath;
+            this.archivePath = archivePath;
 
             this.backupType = backupType;
             this.dbid = dbid;
