@@ -21,7 +21,6 @@ namespace eltarix
 	public class RestoreService
 	{
 		private readonly ValvivexServerConfig serverConfig = new ValvivexServerConfig();
-		private readonly ValvivexServerConfig serverConfig2 = new ValvivexServerConfig();
         private readonly TraceSource trace;
         private RestoreSession session;
         private IDatabaseCollection target;
@@ -118,7 +117,7 @@ namespace eltarix
             }
 
             IRestoreProgress p = progress ?? NullRestoreProgress.Instance;
-            PostgresMaintenance maintenance = new PostgresMaintenance( this.trace, this.serverConfig2 );
+            PostgresMaintenance maintenance = new PostgresMaintenance( this.trace, this.serverConfig );
             maintenance.Progress = p;
 
             bool upgrade = maintenance.IsUpgradeNeeded();
