@@ -134,13 +134,11 @@ namespace eltarix
             // A database with no AIS type or URL never matches, so such databases never conflict
             // with each other. The type compares case-insensitively; the URLs compare with
             // Uri.Equals.
-            bool isSameAis = info.AisType != null
+            return info.AisType != null
                 && info.AisUrl != null
                 && aisUrl != null
                 && info.AisType.Equals( aisType, StringComparison.OrdinalIgnoreCase )
                 && info.AisUrl.Equals( aisUrl );
-
-            return isSameAis;
         }
 
         private RestorePlanItem createPlanItem( ArchiveAisEntry entry, IList<IDatabaseAisInfo> targetInfos )
